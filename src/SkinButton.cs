@@ -1,5 +1,5 @@
 /*
- * A flat Button that paints itself. The constructor's primary flag picks a gold or a slate
+ * A flat Button that paints itself. The constructor's accent flag picks a gold or a slate
  * three-stop gradient, and mouse enter and leave toggle a hover flag and repaint. Each paint
  * derives its final colours from the enabled state and hover, then draws the fill, a one-pixel
  * border and centred text.
@@ -18,8 +18,8 @@ namespace Pioneer.Launcher {
         /// </summary>
         private bool _hot;
 
-        public SkinButton(bool primary) {
-            Primary = primary;
+        public SkinButton(bool accent) {
+            Primary = accent;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
                    | ControlStyles.AllPaintingInWmPaint
                    | ControlStyles.OptimizedDoubleBuffer, true);
