@@ -132,10 +132,17 @@ namespace Pioneer.Launcher {
                     // progress, so the report rate follows the chunk rate.
                     byte[] buffer = new byte[81920];
                     int read;
-                    while ((read = await body.ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false)) > 0) {
-                        await file.WriteAsync(buffer, 0, read, ct).ConfigureAwait(false);
-                        done += read;
-                        if (progress != null) progress.Report(new Progress(label, done, total, eta.Update(done, total, clock.Elapsed)));
+                    try {
+                        while ((read = await body.ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false)) > 0) {
+                            await file.WriteAsync(buffer, 0, read, ct).ConfigureAwait(false);
+                            done += read;
+                            if (progress != null) progress.Report(new Progress(label, done, total, eta.Update(done, total, clock.Elapsed)));
+                        }
+                    } catch (OperationCanceledException) {
+                        // 取消時關檔並刪掉寫一半的 .part，不留在遊戲目錄裡。
+                        file.Dispose();
+                        TryDelete(tmp);
+                        throw;
                     }
                 }
             }
