@@ -79,16 +79,14 @@ def main():
     parser.add_argument("--version", default="1.0.0")
     parser.add_argument("--files-base", help="mirror URL written to the manifest's files_base")
     parser.add_argument("--tls", action="store_true", help="serve https")
-    parser.add_argument("--cert", default=os.path.join(here, "out", "cert.pem"))
-    parser.add_argument("--key", default=os.path.join(here, "out", "key.pem"))
     args = parser.parse_args()
 
     manifest = build_manifest(args.folder, args.version, args.files_base)
     server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), make_handler(args.folder, manifest))
     scheme = "http"
     if args.tls:
-        os.makedirs(os.path.dirname(os.path.abspath(args.cert)), exist_ok=True)
-        context, pin = tls_context(args.cert, args.key)
+        os.makedirs(os.path.join(here, "out"), exist_ok=True)
+        context, pin = tls_context(os.path.join(here, "out", "cert.pem"), os.path.join(here, "out", "key.pem"))
         server.socket = context.wrap_socket(server.socket, server_side=True)
         scheme = "https"
         print("tls_pin:", pin, flush=True)
