@@ -535,14 +535,14 @@ namespace Pioneer.Launcher {
             else
                 _port.Text = _cfg.Port.ToString();
 
-            // Built only after the fields are copied into the config, so it uses the settings just
-            // entered.
-            var updater = new Updater(_cfg.PatchBaseUri, _cfg.GameDirFull, _cfg.TlsPin);
             // Progress<T> captures the UI synchronization context when created here, so Report
             // runs on the UI thread even though scanning happens on a worker.
             var progress = new Progress<Progress>(Report);
 
             try {
+                // Built only after the fields are copied into the config, so it uses the settings just
+                // entered.
+                var updater = new Updater(_cfg.PatchBaseUri, _cfg.GameDirFull, _cfg.TlsPin);
                 Say("連線伺服器…", sub: "取 manifest.json");
                 Manifest manifest = await updater.FetchManifestAsync(ct);
                 _versionLabel.Text = "伺服器版本 " + manifest.Version;
