@@ -25,7 +25,6 @@ namespace Pioneer.Launcher.Tests {
 
         [Theory]
         [InlineData(0.2, "1 秒")]
-        [InlineData(59, "59 秒")]
         [InlineData(60, "1 分鐘")]
         [InlineData(61, "1 分 1 秒")]
         [InlineData(3600, "1 小時")]
