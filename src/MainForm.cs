@@ -578,8 +578,9 @@ namespace Pioneer.Launcher {
                 if (!_play.Enabled)
                     Say($"更新完了，但找不到 {_cfg.Exe}。", Tone.Warn, "清單裡沒有它，或客戶端目錄設錯了。");
             } catch (OperationCanceledException) {
-                // Reached both from the cancel button and when a newer run cancels this one.
-                Say("已取消。", Tone.Warn, "按「重新檢查」可以再來一次。未下載完的檔案不會留在遊戲目錄裡。");
+                // Reached both from the cancel button and when a newer run cancels this one; only
+                // the newest run says so.
+                if (ct == _cts.Token) Say("已取消。", Tone.Warn, "按「重新檢查」可以再來一次。未下載完的檔案不會留在遊戲目錄裡。");
             } catch (HttpRequestException ex) when (HasPin && IsCertificateFailure(ex)) {
                 // 不只是「連不上」：有人站在憑證與我們之間。
                 // 模態畫面直接說「你可能正在把密碼打給別人」，並且不送任何請求。
@@ -593,10 +594,12 @@ namespace Pioneer.Launcher {
             } catch (Exception ex) {
                 Say("更新失敗。", Tone.Bad, ex.Message);
             } finally {
-                // Runs for every outcome, so recheck is always usable again and the cancel button
-                // always disappears.
-                _recheck.Enabled = true;
-                ShowCancel(false);
+                // Runs for every outcome, so recheck is usable again and the cancel button
+                // disappears once the newest run ends; a run cancelled by a newer one leaves both.
+                if (ct == _cts.Token) {
+                    _recheck.Enabled = true;
+                    ShowCancel(false);
+                }
             }
         }
 

@@ -146,6 +146,9 @@ namespace Pioneer.Launcher {
             // count may never be reported.
             for (int i = 0; i < all.Length; i++) {
                 ct.ThrowIfCancellationRequested();
+                // 每 20 支檔報一次進度（快取命中的也算），免得塞滿 UI 的訊息佇列。
+                if (progress != null && i % 20 == 0) progress.Report(new Progress(
+                    string.Format("檢查本機檔案… {0}/{1}", i + 1, all.Length), i + 1, all.Length));
                 if (!string.IsNullOrEmpty(self) && string.Equals(all[i], self, StringComparison.OrdinalIgnoreCase)) continue;
                 FileInfo info = new FileInfo(all[i]);
                 string key = UpdatePlan.Normalise(RelativeTo(_gameDir, all[i]));
@@ -166,9 +169,6 @@ namespace Pioneer.Launcher {
                     };
                 } catch (IOException) {
                 } catch (UnauthorizedAccessException) { }
-                // 每 20 支檔報一次進度，免得塞滿 UI 的訊息佇列。
-                if (progress != null && i % 20 == 0) progress.Report(new Progress(
-                    string.Format("檢查本機檔案… {0}/{1}", i + 1, all.Length), i + 1, all.Length));
             }
             // Cancellation throws before this line, so an interrupted scan leaves the previous
             // cache as it was.
