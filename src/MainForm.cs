@@ -550,9 +550,9 @@ namespace Pioneer.Launcher {
                 Say("檢查本機檔案…", sub: "逐檔算 SHA-256 跟清單比對");
                 // Hashing runs on a thread-pool task so the window keeps painting and the cancel
                 // button keeps working.
-                var cache = await Task.Run(() => updater.ScanLocal(progress, ct), ct);
+                var localHashes = await Task.Run(() => updater.ScanLocal(progress, ct), ct);
 
-                var plan = UpdatePlan.Compute(manifest, cache);
+                var plan = UpdatePlan.Compute(manifest, localHashes);
                 long dl = UpdatePlan.BytesToDownload(plan);
 
                 // Both checks must be zero to skip applying; a plan with only zero-byte or Stale

@@ -54,7 +54,7 @@ namespace Pioneer.Launcher {
         public static bool IsLauncherOwn(string normalisedPath) {
             // The comparison is exact, so only the root-level launcher files are kept, while a
             // .part file anywhere is kept.
-            return normalisedPath == "launcher.json" || normalisedPath == "launcher_cache.json"
+            return normalisedPath == "launcher.json" || normalisedPath == ScanCache.FileName
                 || normalisedPath.EndsWith(".part", StringComparison.Ordinal);
         }
 
