@@ -26,20 +26,20 @@ namespace Pioneer.Launcher {
         // 拆成直接写十六进位会丢掉那层关系。
         public static Color Hsl(double hDeg, double s, double l) {
             // Worked through for Bevel, Hsl(42, 0.53, 0.54): chroma = (1 - |1.08 - 1|) * 0.53 =
-            // 0.4876, h = 0.7 falls in the first sextant, xx = 0.4876 * 0.7 = 0.3413, m = 0.54 -
+            // 0.4876, h = 0.7 falls in the first sextant, x = 0.4876 * 0.7 = 0.3413, m = 0.54 -
             // 0.2438 = 0.2962, giving RGB (200, 163, 76).
             double chroma = (1 - Math.Abs(2 * l - 1)) * s;
             // Wraps any degree value into 0..360 before splitting it into six 60° sextants, so -30
             // behaves as 330.
             double h = ((hDeg % 360) + 360) % 360 / 60;
-            double xx = chroma * (1 - Math.Abs(h % 2 - 1));
+            double x = chroma * (1 - Math.Abs(h % 2 - 1));
             double r1 = 0, g1 = 0, b1 = 0;
-            if (h < 1) { r1 = chroma; g1 = xx; }
-            else if (h < 2) { r1 = xx; g1 = chroma; }
-            else if (h < 3) { g1 = chroma; b1 = xx; }
-            else if (h < 4) { g1 = xx; b1 = chroma; }
-            else if (h < 5) { r1 = xx; b1 = chroma; }
-            else { r1 = chroma; b1 = xx; }
+            if (h < 1) { r1 = chroma; g1 = x; }
+            else if (h < 2) { r1 = x; g1 = chroma; }
+            else if (h < 3) { g1 = chroma; b1 = x; }
+            else if (h < 4) { g1 = x; b1 = chroma; }
+            else if (h < 5) { r1 = x; b1 = chroma; }
+            else { r1 = chroma; b1 = x; }
             double m = l - chroma / 2;
             return Color.FromArgb(
                 (int)Math.Round((r1 + m) * 255),
