@@ -438,10 +438,9 @@ namespace Pioneer.Launcher {
             // 314.
             int by = y + 150;
             const int recW = 110, gap = 8;
-            bool cancelVisible = _cancel.Visible;
             // Without cancel: 592 − 110 − 8 = 474; with cancel: 474 − 118 = 356, so cancel spans
             // 388–498 and recheck starts at 506.
-            int playW = contentW - recW - gap - (cancelVisible ? recW + gap : 0);
+            int playW = contentW - recW - gap - (_cancel.Visible ? recW + gap : 0);
 
             _play.Location = new Point(Pad, by);
             _play.Size = new Size(playW, 44);

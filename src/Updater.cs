@@ -56,10 +56,9 @@ namespace Pioneer.Launcher {
         // 証書钉扎只給游戏伺服器那條線；備援那條不钉。
         public Updater(Uri baseUri, string gameDir, string pinnedSha256) {
             _baseUri = baseUri; _gameDir = gameDir;
-            HttpClientHandler handler = NewHandler(pinnedSha256);
             // With an infinite timeout, a stalled transfer ends only through the cancellation
             // token.
-            _http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
+            _http = new HttpClient(NewHandler(pinnedSha256)) { Timeout = Timeout.InfiniteTimeSpan };
             // The mirror client gets a fresh handler with no pin, only the proxy bypass.
             _mirrorHttp = new HttpClient(NewHandler(null)) { Timeout = Timeout.InfiniteTimeSpan };
         }
